@@ -253,7 +253,7 @@ namespace JalnoVan
 
         internal void ShowUpdater() { Find<RadioButton>("TabUpdates").IsChecked = true; }
 
-        internal void ShowLauncherUpdateStatus(string message, bool busy, int? percent)
+        internal void ShowLauncherUpdateStatus(string message, bool busy, int? percent = null)
         {
             Find<Button>("CheckLauncherUpdate").IsEnabled = !busy;
             Find<TextBlock>("UpdateStatus").Text = message;
