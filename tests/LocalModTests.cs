@@ -41,7 +41,7 @@ namespace JalnoVan.Tests
         }
 
         [Fact]
-        public void PausedInstallKeepsThePartAndResumesWithARange()
+        public async Task PausedInstallKeepsThePartAndResumesWithARange()
         {
             using (var stage = new Stage())
             using (var cdn = new ModCdn(stage))
@@ -58,7 +58,7 @@ namespace JalnoVan.Tests
                 string part = Path.Combine(game, ".jalnovan", "parts", map.Hash + ".gz.part");
                 for (int wait = 0; wait < 300 && !(File.Exists(part) && new FileInfo(part).Length == 65536); wait++) Thread.Sleep(100);
                 pause.Cancel();
-                Assert.ThrowsAny<OperationCanceledException>(() => first.GetAwaiter().GetResult());
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
                 Assert.Equal(65536, new FileInfo(part).Length);
 
                 cdn.Server.Release();

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Stubs;
 using Xunit;
 
@@ -7,11 +8,11 @@ namespace JalnoVan.Tests
     public class ServerStatusTests
     {
         [Fact]
-        public void QueryReadsTheServerAfterItsChallenge()
+        public async Task QueryReadsTheServerAfterItsChallenge()
         {
             using (new GameServer("Synodex Altis Life", "Altis", 37, 120, true))
             {
-                ServerStatus status = ServerStatus.QueryAsync().GetAwaiter().GetResult();
+                ServerStatus status = await ServerStatus.QueryAsync();
                 Assert.True(status.IsOnline);
                 Assert.Equal(37, status.Players);
                 Assert.Equal(120, status.MaxPlayers);
@@ -22,9 +23,9 @@ namespace JalnoVan.Tests
         }
 
         [Fact]
-        public void NoAnswerMeansOfflineWithUnknownCounters()
+        public async Task NoAnswerMeansOfflineWithUnknownCounters()
         {
-            ServerStatus status = ServerStatus.QueryAsync().GetAwaiter().GetResult();
+            ServerStatus status = await ServerStatus.QueryAsync();
             Assert.False(status.IsOnline);
             Assert.Equal(-1, status.Players);
             Assert.Equal(-1, status.MaxPlayers);
