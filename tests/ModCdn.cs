@@ -17,9 +17,11 @@ namespace JalnoVan.Tests
         internal readonly Uri Origin;
         internal readonly byte[] Map = new byte[300000];
 
-        static ModCdn()
+        /// <summary>
+        /// Trusts the stand-in's own certificate and nothing else.
+        /// </summary>
+        internal static void Trust()
         {
-            // Trusts the stand-in's own certificate and nothing else.
             ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors errors)
             {
                 return certificate != null && new X509Certificate2(certificate).Thumbprint == Cdn.Certificate.Thumbprint;
@@ -28,6 +30,7 @@ namespace JalnoVan.Tests
 
         internal ModCdn(Stage stage, string version = "2026-12-01")
         {
+            Trust();
             new Random(7).NextBytes(Map);
             Files = stage.Folder("files");
             Directory.CreateDirectory(Path.Combine(Files, "addons"));

@@ -118,6 +118,7 @@ namespace Stubs
     {
         readonly TcpListener listener;
         readonly string site;
+        readonly bool secure;
         readonly ManualResetEventSlim release = new ManualResetEventSlim();
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public readonly ManualResetEventSlim Stalled = new ManualResetEventSlim();
@@ -128,16 +129,20 @@ namespace Stubs
         /// </summary>
         public long StallAfter = -1;
 
-        public CdnServer(string site, int port = 0)
+        /// <summary>
+        /// secure false serves plain HTTP, which the launcher must refuse.
+        /// </summary>
+        public CdnServer(string site, int port = 0, bool secure = true)
         {
             this.site = Path.GetFullPath(site);
+            this.secure = secure;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        public Uri Address(string path) { return new Uri("https://127.0.0.1:" + Port + "/" + path); }
+        public Uri Address(string path) { return new Uri((secure ? "https" : "http") + "://127.0.0.1:" + Port + "/" + path); }
 
         public void Release() { StallAfter = -1; release.Set(); }
 
@@ -158,9 +163,14 @@ namespace Stubs
             try
             {
                 using (client)
-                using (var stream = new SslStream(client.GetStream()))
+                using (var tls = new SslStream(client.GetStream()))
                 {
-                    stream.AuthenticateAsServer(Cdn.Certificate, false, SslProtocols.Tls12, false);
+                    Stream stream = client.GetStream();
+                    if (secure)
+                    {
+                        tls.AuthenticateAsServer(Cdn.Certificate, false, SslProtocols.Tls12, false);
+                        stream = tls;
+                    }
                     string[] request = ReadHead(stream);
                     string[] line = request[0].Split(' ');
                     string range = request.Skip(1).Where(header => header.StartsWith("Range:", StringComparison.OrdinalIgnoreCase))
