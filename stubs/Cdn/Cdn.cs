@@ -196,6 +196,8 @@ namespace Stubs
             catch (IOException) { }
             catch (AuthenticationException) { }
             catch (ObjectDisposedException) { }
+            // Mono's SslStream wraps a client's broken-off connection in an AggregateException.
+            catch (AggregateException ex) when (ex.InnerException is IOException) { }
         }
 
         // Accepts "bytes=first-" and "bytes=first-last"; a range that starts past the end can't
