@@ -412,10 +412,10 @@ internal static class LauncherUpdate
     }
     internal static string ErrorText(Exception ex)
     {
+        if (ex is WebException || ex is TimeoutException) return "Не удалось связаться с сервером обновлений. Попробуйте ещё раз позже.";
         // Messages from these two types are shown as they are, so the texts thrown in this class
         // are written for the user.
         if (ex is InvalidDataException || ex is InvalidOperationException) return ex.Message;
-        if (ex is WebException || ex is TimeoutException) return "Не удалось связаться с сервером обновлений. Попробуйте ещё раз позже.";
         if (ex is UnauthorizedAccessException || ex is IOException) return "Не удалось записать обновление. Проверьте свободное место, права на папку и другие запущенные копии лаунчера.";
         if (ex is System.Security.Cryptography.CryptographicException || ex is BadImageFormatException)
             return "Не удалось подтвердить подлинность сборки Synodex.";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Stubs;
@@ -80,6 +81,8 @@ namespace JalnoVan.Tests
                 Assert.Equal(100, reports.Values.Last());
                 Assert.Throws<InvalidDataException>(() => Fetch(package, release.Size - 1, true, null));
                 Assert.Throws<InvalidDataException>(() => Fetch(package, release.Size + 1, true, null));
+                var missing = Assert.Throws<WebException>(() => Fetch(published.Server.Address("launcher/missing.txt"), 4096, false, null));
+                Assert.Equal("Не удалось связаться с сервером обновлений. Попробуйте ещё раз позже.", LauncherUpdate.ErrorText(missing));
                 using (var plain = new CdnServer(Path.GetDirectoryName(published.Site), 0, false))
                     Assert.Throws<InvalidDataException>(() => Fetch(plain.Address("launcher/latest.txt"), 4096, false, null));
 
