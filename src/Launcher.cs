@@ -856,11 +856,10 @@ namespace JalnoVan
                     resumeInstall ? resumeVerify ? "verify" : "install" : "");
                 settings.CloseForLauncherUpdate();
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
                 // Only a cancellation from the launcher lifetime token is swallowed. Any other
-                // cancellation propagates.
-                if (!token.IsCancellationRequested) throw;
+                // cancellation is shown as an error below, since the callers are event handlers.
             }
             catch (Exception error)
             {
