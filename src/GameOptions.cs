@@ -178,9 +178,9 @@ namespace JalnoVan
             if (SkipIntro) arguments.Add("-skipIntro");
             if (NoSplash) arguments.Add("-noSplash");
             if (Windowed) arguments.Add("-window");
-            if (NoPause || BackgroundAudio) arguments.Add("-noPause");
-            // Background audio implies no pause, but its own switch is dropped when sound is
-            // disabled entirely.
+            if (NoPause || BackgroundAudio && !NoSound) arguments.Add("-noPause");
+            // Background audio implies no pause only while sound is on; with sound disabled
+            // entirely, neither of its switches is passed.
             if (BackgroundAudio && !NoSound) arguments.Add("-noPauseAudio");
             if (EmptyWorld) arguments.Add("-world=empty");
 

@@ -194,7 +194,7 @@ namespace JalnoVan
             // BuildArguments passes.
             bool background = values.BackgroundAudio && !values.NoSound;
             Toggle("Продолжать игру в фоне", background ? "Включено для воспроизведения звука в фоне." : null,
-                values.NoPause || values.BackgroundAudio, delegate(bool v) { values.NoPause = v; }, !values.BackgroundAudio, false);
+                values.NoPause || background, delegate(bool v) { values.NoPause = v; }, !background, false);
             Toggle("Воспроизводить звук в фоне", values.NoSound ? "Звук отключён на вкладке «Производительность»." : null,
                 background, delegate(bool v) { values.BackgroundAudio = v; }, !values.NoSound, true);
             Toggle("Пустой мир в главном меню", values.EmptyWorld, delegate(bool v) { values.EmptyWorld = v; });

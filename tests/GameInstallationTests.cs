@@ -67,7 +67,8 @@ namespace JalnoVan.Tests
                 installation.SetGamePath(game);
                 Assert.True(installation.ModReady);
 
-                installation.Launch("pass word", new GameOptions { Windowed = true });
+                // Background audio stored while sound is off is not in effect, so it adds no -noPause.
+                installation.Launch("pass word", new GameOptions { Windowed = true, BackgroundAudio = true, NoSound = true });
 
                 string[] arguments = Stage.Recorded(Path.Combine(game, "arma3_x64.exe"));
                 Assert.Contains("-connect=play.synodex.example", arguments);
@@ -75,6 +76,7 @@ namespace JalnoVan.Tests
                 Assert.Contains("-mod=" + mod, arguments);
                 Assert.Contains("-password=pass word", arguments);
                 Assert.Contains("-window", arguments);
+                Assert.DoesNotContain("-noPause", arguments);
             }
         }
 
