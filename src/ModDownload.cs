@@ -1,24 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Net.Sockets;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Shell;
-using System.Windows.Threading;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Diagnostics.CodeAnalysis;
 using System.Threading;
-using System.Net.NetworkInformation;
-using System.Collections.Concurrent;
 
 namespace JalnoVan
 {
