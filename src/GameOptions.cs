@@ -108,14 +108,14 @@ namespace JalnoVan
                 string value;
                 if (!preference.IsAssembly || !values.TryGetValue(preference.Name, out value))
                     continue;
-                bool number;
+                bool flag;
                 // Values that fail to parse leave the field at its default, e.g. "CPU=abc" keeps
                 // CPU at -1.
-                if (preference.FieldType == typeof(bool) && bool.TryParse(value, out number))
+                if (preference.FieldType == typeof(bool) && bool.TryParse(value, out flag))
+                    preference.SetValue(options, flag);
+                int number;
+                if (preference.FieldType == typeof(int) && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
                     preference.SetValue(options, number);
-                int magnitude;
-                if (preference.FieldType == typeof(int) && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out magnitude))
-                    preference.SetValue(options, magnitude);
                 if (preference.FieldType == typeof(string))
                     preference.SetValue(options, value);
             }

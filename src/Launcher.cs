@@ -289,9 +289,9 @@ namespace JalnoVan
 
         private bool CanConnectVoice()
         {
-            VoiceInstallation v = settings.Voice;
-            return v != null && v.ClientCompatible && v.PluginCompatible
-                && (v.Ready || !v.ClientRunning);
+            VoiceInstallation voice = settings.Voice;
+            return voice != null && voice.ClientCompatible && voice.PluginCompatible
+                && (voice.Ready || !voice.ClientRunning);
         }
         private void OpenVoice()
         {
@@ -300,23 +300,23 @@ namespace JalnoVan
         }
         private void UpdateVoiceControls()
         {
-            VoiceInstallation v = settings.Voice;
+            VoiceInstallation voice = settings.Voice;
             string content = CanConnectVoice() ? "Подключиться к TS" : "Настроить связь";
-            string state = v == null ? settings.VoiceChecked
+            string state = voice == null ? settings.VoiceChecked
                 ? "Не удалось проверить связь" : "Проверяем голосовую связь…"
-                : v.Ready ? "TFAR загружен"
-                : !v.ClientCompatible ? "Нужен TeamSpeak 3.6.2 x64"
-                : v.ReviewRequired ? "Проверьте настройки TFAR"
-                : !v.VerifiedPluginInstalled ? "Нужен TFAR 1.0.341"
-                : !v.ClientRunning ? "TeamSpeak закрыт"
+                : voice.Ready ? "TFAR загружен"
+                : !voice.ClientCompatible ? "Нужен TeamSpeak 3.6.2 x64"
+                : voice.ReviewRequired ? "Проверьте настройки TFAR"
+                : !voice.VerifiedPluginInstalled ? "Нужен TFAR 1.0.341"
+                : !voice.ClientRunning ? "TeamSpeak закрыт"
                 : "Загрузка TFAR не подтверждена";
             Control<Button>("HomeVoiceButton").Content = content;
             Control<Button>("HomeVoiceButton").ToolTip = state;
             Control<TextBlock>("HomeVoiceState").Text = state;
             Control<Button>("GuideVoiceButton").Content = content;
-            Control<TextBlock>("GuideVoiceHint").Text = v == null ? state
-                : !v.ClientCompatible ? v.ClientSummary + " Для сервера нужен TeamSpeak 3.6.2 x64."
-                : v.PluginSummary + " " + v.RuntimeSummary;
+            Control<TextBlock>("GuideVoiceHint").Text = voice == null ? state
+                : !voice.ClientCompatible ? voice.ClientSummary + " Для сервера нужен TeamSpeak 3.6.2 x64."
+                : voice.PluginSummary + " " + voice.RuntimeSummary;
         }
         private void Notify(string message)
         {
@@ -617,15 +617,13 @@ namespace JalnoVan
         {
             bool open = beta.IsOpen;
             if (open) opening.Stop();
-            // This local closed means beta access is closed. It hides the window-closed field
-            // inside this method.
-            bool closed = !open && !beta.HasActivation;
+            bool closedAccess = !open && !beta.HasActivation;
             string play = AdmissionPaused ? OpeningSoon
-                : closed ? "Играть (бета-тест)" : "Играть";
+                : closedAccess ? "Играть (бета-тест)" : "Играть";
             Control<TextBlock>("PlayLabel").Text = play;
             Control<Button>("ModPlay").Content = play;
             AutomationProperties.SetName(Control<Button>("PlayButton"), play);
-            Control<FrameworkElement>("BetaNotice").Visibility = !AdmissionPaused && closed ? Visibility.Visible : Visibility.Collapsed;
+            Control<FrameworkElement>("BetaNotice").Visibility = !AdmissionPaused && closedAccess ? Visibility.Visible : Visibility.Collapsed;
             Control<TextBlock>("BetaOpeningText").Text = "Доступ к серверу откроется 29 ноября в 16:00 МСК.";
             settings.RefreshBeta();
             UpdateFirstJoin();
@@ -833,11 +831,11 @@ namespace JalnoVan
                             "Обновляем лаунчер до " + release.Version + " · " + percent + "%",
                             true, percent);
                 });
-                string selfPath;
+                string stagedFile;
                 settings.ShowLauncherUpdateStatus("Загружаем лаунчер " + release.Version + "…", true, 0);
                 try
                 {
-                    selfPath = await LauncherUpdate.PrepareAsync(release, progress, token);
+                    stagedFile = await LauncherUpdate.PrepareAsync(release, progress, token);
                 }
                 finally { receiving = false; }
                 // The cancelled transfer or check must run its finally first, which sets modPaused
@@ -852,7 +850,7 @@ namespace JalnoVan
                     resumeVerify = pausedVerification;
                 token.ThrowIfCancellationRequested();
                 settings.ShowLauncherUpdateStatus("Перезапускаем обновлённый лаунчер…", true, 100);
-                LauncherUpdate.StartInstall(release, selfPath,
+                LauncherUpdate.StartInstall(release, stagedFile,
                     resumeInstall ? resumeVerify ? "verify" : "install" : "");
                 settings.CloseForLauncherUpdate();
             }

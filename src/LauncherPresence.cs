@@ -96,7 +96,7 @@ namespace JalnoVan
                         request.Timeout = request.ReadWriteTimeout = 5000;
                         request.ContentType = "text/plain";
                         request.ContentLength = body.Length;
-                        using (var request_stream = request.GetRequestStream()) request_stream.Write(body, 0, body.Length);
+                        using (var requestStream = request.GetRequestStream()) requestStream.Write(body, 0, body.Length);
                         using (request.GetResponse()) { }
                     });
                 }
