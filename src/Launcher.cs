@@ -362,8 +362,8 @@ namespace JalnoVan
             Control<TextBlock>("HomeGameState").ToolTip = ready ? game.GamePath : null;
             Control<TextBlock>("HomeModState").ToolTip = mod ? game.ModPath : null;
             Control<TextBlock>("ModsPathText").Text = ready
-                ? Path.Combine(game.GamePath, "@Synodex Altis Life 1.0.1")
-                : "В папке Arma 3 · @Synodex Altis Life 1.0.1";
+                ? Path.Combine(game.GamePath, LocalMod.FolderName)
+                : "В папке Arma 3 · " + LocalMod.FolderName;
             settings.Refresh();
             UpdateModControls();
         }

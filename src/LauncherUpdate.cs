@@ -213,7 +213,7 @@ internal static class LauncherUpdate
                 // again on its own.
                 File.WriteAllBytes(Path.Combine(dir, "latest.txt"), release.Manifest);
                 using (var target = new FileStream(package, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                    OnCdn(Address("releases/" + release.Version.ToString(4) + "/JalnoVan.exe"), true,
+                    OnCdn(Address("releases/" + release.Version.ToString(4) + "/" + Package), true,
                           token, url => { target.SetLength(0); Fetch(url, target, release.Size, true, progress, false, token); return true; });
                 VerifyPackage(package, release); return package;
             }

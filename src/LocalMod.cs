@@ -87,9 +87,9 @@ internal static class LocalMod {
         string indexPath=Path.Combine(dir,IndexName);
         CheckPath(indexPath);
         if(!File.Exists(indexPath)) return null;
-        // Index files larger than 2 MiB (2097152 bytes) are ignored, matching the limit used when
-        // fetching the remote list.
-        if(new FileInfo(indexPath).Length>2097152) return null;
+        // Index files larger than ModManifest.MaxBytes (2 MiB) are ignored, matching the limit
+        // used when fetching the remote list.
+        if(new FileInfo(indexPath).Length>ModManifest.MaxBytes) return null;
         byte[] data=File.ReadAllBytes(indexPath);
         try { return ModManifest.Parse(data); }
         catch(InvalidDataException) { return null; }
@@ -479,7 +479,7 @@ internal static class LocalMod {
     private static ModManifest ReadManifest(Uri origin,CancellationToken token) {
         token.ThrowIfCancellationRequested();
         using(var content=new MemoryStream()) {
-            LauncherUpdate.Fetch(new Uri(origin,"latest.txt"),content,2097152,false,null,false,token);
+            LauncherUpdate.Fetch(new Uri(origin,"latest.txt"),content,ModManifest.MaxBytes,false,null,false,token);
             token.ThrowIfCancellationRequested();
             return ModManifest.Parse(content.ToArray());
         }
